@@ -293,7 +293,7 @@ ORDER BY RetryAt ASC";
         // PostgreSQL binds the content string as text, which a JSONB column does not accept
         // implicitly, so the parameter is cast with ::jsonb. MySQL's JSON column takes the text as
         // it is. Either way, WebhookContent must hold valid JSON.
-        var jsonPrefix = _dbDriverOptions.DriverType == UnitOfWorkDriverType.PostgreSQLDBDriver ? "::jsonb" : "";
+        var jsonPrefix = _dbDriverOptions.DriverType == UnitOfWorkDriverType.PostgreSql ? "::jsonb" : "";
         var query = $@"
             INSERT INTO WebhookRetry (Id, ReceiverId, WebhookContent, Delivered, RetryCount, RetryAt, CreatedAt, UpdatedAt)
             VALUES (@Id, @ReceiverId, @WebhookContent{jsonPrefix}, @Delivered, @RetryCount, @RetryAt, @CreatedAt, @UpdatedAt)";
@@ -313,7 +313,7 @@ ORDER BY RetryAt ASC";
     {
         // Uses the same cast as the insert, so updated content also reaches the JSONB column on
         // PostgreSQL.
-        var jsonPrefix = _dbDriverOptions.DriverType == UnitOfWorkDriverType.PostgreSQLDBDriver ? "::jsonb" : "";
+        var jsonPrefix = _dbDriverOptions.DriverType == UnitOfWorkDriverType.PostgreSql ? "::jsonb" : "";
         // Every column except CreatedAt is overwritten from the entity, so the caller must pass
         // the whole current row with its changed Delivered, RetryCount and RetryAt.
         var query = $@"

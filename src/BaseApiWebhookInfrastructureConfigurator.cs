@@ -1,5 +1,4 @@
 using Jalvavik.Api.Data;
-using Jalvavik.Api.Data.Entity;
 using Jalvavik.Api.Data.Migration;
 using Jalvavik.Api.Data.Provider;
 

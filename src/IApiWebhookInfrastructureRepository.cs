@@ -5,7 +5,7 @@ internal interface IApiWebhookInfrastructureRepository
     // Receivers
     Task<IEnumerable<WebhookReceiverEntity>> GetWebhookReceiversByKeyAsync( string receiverKey, ApiWebhookInfrastructureChannel channel );
     Task<WebhookReceiverEntity> GetWebhookReceiverByIdAsync( string id );
-    Task<(int Total,  IEnumerable<WebhookReceiverEntity>)> ListWebhookReceiversAsync(string receiverKey, ApiWebhookInfrastructureChannel channel, int begin, int count);
+    Task<(int Count, IEnumerable<WebhookReceiverEntity> Receivers)> ListWebhookReceiversAsync(string receiverKey, ApiWebhookInfrastructureChannel channel, int begin, int count);
     Task<bool> CreateWebhookReceiverAsync( WebhookReceiverEntity webhookReceiver );
     Task<bool> UpdateWebhookReceiverAsync( WebhookReceiverEntity webhookReceiver );
     Task<bool> DeleteWebhookReceiverAsync( string id );
