@@ -103,8 +103,8 @@ public static class ApiInjectorExtension
             {
                 var connection = dbDataUnitOfWork.GetTransaction();
 
-                // None of the results is treated as an error here: NotFound and Failed continue
-                // and commit the same way as Success.
+                // A failed migration stops startup; NotFound continues and commits the same way
+                // as Success.
                 switch (migrator.ApplyMigrations(connection))
                 {
                     case MigrationResult.Success:
@@ -112,7 +112,7 @@ public static class ApiInjectorExtension
                     case MigrationResult.MigrationNotFound:
                         break;
                     case MigrationResult.MigrationFailed:
-                        break;
+                        throw new ApiFatalException("Webhook infrastructure migration failed");
                 }
 
                 dbDataUnitOfWork.CommitTransaction();

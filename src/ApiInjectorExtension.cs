@@ -92,7 +92,7 @@ public static class ApiInjectorExtension
                         case MigrationResult.Updated:
                             break;
                         case MigrationResult.RollbackPerformed:
-                            break;
+                            throw new ApiFatalException( "Webhook infrastructure migration was rolled back" );
                     }
 
                     unitOfWork.CommitActiveTransaction();

@@ -96,6 +96,10 @@ public sealed class ApiWebhookInfrastructureBackgroundService: BackgroundService
                 }
             }
         }
+        catch( OperationCanceledException ) when ( cancellationToken.IsCancellationRequested )
+        {
+            // The host is stopping: the row stays as it was and is posted again on the next start.
+        }
         catch( Exception ex )
         {
             _monitoring.LogException( $"Failed to process webhook retry {webhookRetry.Id}", ex );
@@ -149,7 +153,7 @@ public sealed class ApiWebhookInfrastructureBackgroundService: BackgroundService
         {
             _monitoring.LogWarning( $"Timeout sending webhook to {receiver.WebhookUrl}" );
         }
-        catch( Exception ex )
+        catch( Exception ex ) when ( !cancellationToken.IsCancellationRequested )
         {
             _monitoring.LogException( $"Unexpected error sending webhook to {receiver.WebhookUrl}", ex );
         }

@@ -84,7 +84,8 @@ public sealed class ApiWebhookInfrastructureBackgroundService: BackgroundService
 
     /// <summary>
     /// Every failure, whether a non-success status, an HTTP error or an exception, goes through
-    /// HandleWebhookFailureAsync, so the retry count goes up exactly once per attempt.
+    /// HandleWebhookFailureAsync, so the retry count goes up exactly once per attempt. A post cut
+    /// short by the host stopping is no failure: the row is left as it was.
     /// </summary>
     private async Task ProcessWebhookRetryAsync(
         WebhookRetryEntity webhookRetry, 
@@ -119,6 +120,10 @@ public sealed class ApiWebhookInfrastructureBackgroundService: BackgroundService
                 _monitoring.LogWarning("Failed to deliver webhook " + webhookRetry.Id + " to " + receiverEntity.WebhookUrl);
                 await HandleWebhookFailureAsync(webhookRetry, repository);
             }
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            // The host is stopping: the row stays as it was and is posted again on the next start.
         }
         catch (Exception ex)
         {
@@ -171,7 +176,7 @@ public sealed class ApiWebhookInfrastructureBackgroundService: BackgroundService
         {
             _monitoring.LogWarning("Timeout sending webhook to " + receiver.WebhookUrl);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _monitoring.LogException("Unexpected error sending webhook to " + receiver.WebhookUrl, ex);
         }

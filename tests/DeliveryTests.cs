@@ -68,6 +68,24 @@ public class DeliveryTests
         Assert.Null(unsigned.Signature);
     }
 
+    [Fact]
+    public async Task A_post_cut_short_by_the_host_stopping_is_not_counted_as_an_attempt()
+    {
+        const UnitOfWorkDriverType driver = UnitOfWorkDriverType.PostgreSql;
+        using var receiver = new TestReceiver(status: null);
+        using var app = TestHost.Build(driver);
+        var key = TestHost.NewKey();
+        await QueueAsync(app, key, receiver.Url, "whsec-0123456789");
+        var due = (await RowsAsync(driver, key)).Single().RetryAt;
+
+        await app.StartAsync();
+        await receiver.NextAsync();
+        await app.StopAsync();
+
+        var row = (await RowsAsync(driver, key)).Single();
+        Assert.Equal((false, 0, due), (row.Delivered, row.RetryCount, row.RetryAt));
+    }
+
     /// <summary>Creates a receiver and queues content for its key, committed as a host commits a request.</summary>
     private static async Task QueueAsync(WebApplication app, string key, string url, string secret)
     {
@@ -120,14 +138,14 @@ public class DeliveryTests
 
     private sealed record Post(string Body, string? ContentType, string? Signature, string? Channel, string? Receiver);
 
-    /// <summary>A webhook receiver on loopback that records each post and answers with one status.</summary>
+    /// <summary>A webhook receiver on loopback that records each post and answers with one status, or never (null).</summary>
     private sealed class TestReceiver : IDisposable
     {
         private readonly HttpListener _listener = new();
         private readonly Channel<Post> _arrivals = Channel.CreateUnbounded<Post>();
         private readonly List<Post> _posts = new();
 
-        public TestReceiver(HttpStatusCode status)
+        public TestReceiver(HttpStatusCode? status)
         {
             Url = $"http://127.0.0.1:{FreePort()}/hook/";
             _listener.Prefixes.Add(Url);
@@ -144,6 +162,8 @@ public class DeliveryTests
                     lock (_posts)
                         _posts.Add(post);
                     _arrivals.Writer.TryWrite(post);
+                    if (status is null)
+                        continue;
                     context.Response.StatusCode = (int)status;
                     context.Response.Close();
                 }

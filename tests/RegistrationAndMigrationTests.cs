@@ -68,5 +68,12 @@ public class RegistrationAndMigrationTests
     public void Start_up_stops_when_the_migration_fails()
     {
         Assert.ThrowsAny<DbException>(() => TestHost.Build<WrongPasswordConfigurator>());
+        Assert.Throws<ApiFatalException>(() => TestHost.Build<PostgreSqlTestConfigurator>(services: services =>
+            services.AddKeyedTransient<IApiDataMigrator<IDbTransaction>, RolledBackMigrator>(ApiWebHookInfrastructureConsts.DbMigratorName)));
+    }
+
+    private sealed class RolledBackMigrator : IApiDataMigrator<IDbTransaction>
+    {
+        public MigrationResult ApplyMigrations(IDbTransaction transaction) => MigrationResult.RollbackPerformed;
     }
 }

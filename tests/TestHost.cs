@@ -51,13 +51,14 @@ public static class TestHost
             ? Build<MySqlTestConfigurator>(skipMigrationCheck)
             : Build<PostgreSqlTestConfigurator>(skipMigrationCheck);
 
-    public static WebApplication Build<TConfigurator>(bool skipMigrationCheck = false)
+    public static WebApplication Build<TConfigurator>(bool skipMigrationCheck = false, Action<IServiceCollection>? services = null)
         where TConfigurator : BaseApiWebhookInfrastructureConfigurator, IApiWebhookInfrastructureConfigurator
     {
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Services.AddMonitoringService();
         builder.Services.AddApiWebhookInfrastructure<TConfigurator>();
+        services?.Invoke(builder.Services);
         var app = builder.Build();
         app.UseApiWebhookInfrastructure(skipMigrationCheck);
         return app;
