@@ -101,11 +101,11 @@ public static class ApiInjectorExtension
 
             try
             {
-                var connection = dbDataUnitOfWork.GetTransaction();
+                var transaction = dbDataUnitOfWork.GetTransaction();
 
                 // A failed migration stops startup; NotFound continues and commits the same way
                 // as Success.
-                switch (migrator.ApplyMigrations(connection))
+                switch (migrator.ApplyMigrations(transaction))
                 {
                     case MigrationResult.Success:
                         break;

@@ -44,8 +44,8 @@ internal class ApiWebhookInfrastructureService : IApiWebhookInfrastructureServic
     {
         // Success means the repository reported at least one affected row; zero rows gives a fail
         // response rather than an exception.
-        var paymentRecord = _mapper.MapToModel<ApiWebhookReceiverRequest, WebhookReceiverEntity>(request);
-        var result = await _repository.CreateWebhookReceiverAsync(paymentRecord);
+        var webhookReceiver = _mapper.MapToModel<ApiWebhookReceiverRequest, WebhookReceiverEntity>(request);
+        var result = await _repository.CreateWebhookReceiverAsync(webhookReceiver);
 
         return ApiResponseFactory.Create(result > 0 ? ApiResponseFactory.AsSuccess() : ApiResponseFactory.AsFail());
     }

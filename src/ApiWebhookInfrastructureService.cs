@@ -55,30 +55,30 @@ internal class ApiWebhookInfrastructureService: IApiWebhookInfrastructureService
     // Queue
     public async Task<IApiResponseMessage> QueueWebhookAsync( QueueWebhookRequest request )
     {
-        var receivers = Array.Empty<string>();
+        var receiverIds = Array.Empty<string>();
         if( request.LinkedToType == ApiWebhookInfrastructureLinkedToType.Reciever )
         {
             var webhookReceivers =
                 await _repository.GetWebhookReceiversByKeyAsync( request.LinkedToKey, request.Channel );
             if( !webhookReceivers.Any() )
                 return ApiResponseFactory.Create( ResponseErrorCode.InvalidData, "Invalid linked to id" );
-            receivers = webhookReceivers.Select( r => r.Id ).ToArray();
+            receiverIds = webhookReceivers.Select( r => r.Id ).ToArray();
         }
         else
         {
             var webhookGroups = await _repository.GetWebhookGroupsByGroupKeyAsync( request.LinkedToKey );
             if( !webhookGroups.Any() )
                 return ApiResponseFactory.Create( ResponseErrorCode.InvalidData, "Invalid linked to id" );
-            receivers = webhookGroups.Select( r => r.ReceiverId ).ToArray();
+            receiverIds = webhookGroups.Select( r => r.ReceiverId ).ToArray();
         }
 
-        var queueWebhook = new List<WebhookRetryEntity>();
-        foreach( var receiver in receivers )
+        var webhookRetries = new List<WebhookRetryEntity>();
+        foreach( var receiverId in receiverIds )
         {
             var retryEntity = new WebhookRetryEntity
             {
                 Id = Guid.NewGuid().ToString(),
-                ReceiverId = receiver,
+                ReceiverId = receiverId,
                 WebhookContent = request.WebhookContent,
                 Delivered = false,
                 RetryCount = 0,
@@ -86,10 +86,10 @@ internal class ApiWebhookInfrastructureService: IApiWebhookInfrastructureService
                 CreatedAt = DateTime.UtcNow,
                 UpdatedAt = DateTime.UtcNow
             };
-            queueWebhook.Add( retryEntity );
+            webhookRetries.Add( retryEntity );
         }
 
-        return ApiResponseFactory.Create( await _repository.BatchCreateWebhookRetryAsync( queueWebhook )
+        return ApiResponseFactory.Create( await _repository.BatchCreateWebhookRetryAsync( webhookRetries )
                                               ? ResponseErrorCode.NoError
                                               : ResponseErrorCode.UnexpectedError );
     }
