@@ -3,6 +3,7 @@ using Microsoft.Extensions.Hosting;
 using Jalvavik.Monitoring.Abstract;
 using System.Text;
 using Jalvavik.Api.Data.Dependency;
+using Jalvavik.Core.Extensions;
 
 namespace Jalvavik.Api.Webhook.Infrastructure;
 
@@ -119,7 +120,7 @@ public sealed class ApiWebhookInfrastructureBackgroundService: BackgroundService
             var content = new StringContent( webhookContent, Encoding.UTF8, "application/json" );
 
             // Add signature header if secret key is available
-            if( Jalvavik.Core.Extensions.StringExtensions.IsValidStr( receiver.SecretKey ) )
+            if( receiver.SecretKey.IsValidStr() )
             {
                 var signature = GenerateWebhookSignature( webhookContent, receiver.SecretKey );
                 content.Headers.Add( "X-Webhook-Signature", signature );

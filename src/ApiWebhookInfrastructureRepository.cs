@@ -39,8 +39,8 @@ internal class ApiWebhookInfrastructureRepository : IApiWebhookInfrastructureRep
     /// <param name="unitOfWork"></param>
     /// <param name="dbDriverOptions"></param>
     public ApiWebhookInfrastructureRepository(
-        [FromKeyedServices("ApiWebHookUnitOfWork")] IUnitOfWork<IDbTransaction> unitOfWork,
-        [FromKeyedServices("ApiWebHookDbDriverOptions")] ApiUnitOfWorkDbDriverOptions dbDriverOptions)
+        [FromKeyedServices(ApiWebHookInfrastructureConsts.UnitOfWorkName)] IUnitOfWork<IDbTransaction> unitOfWork,
+        [FromKeyedServices(ApiWebHookInfrastructureConsts.DbDriverOptions)] ApiUnitOfWorkDbDriverOptions dbDriverOptions)
     {
         // Both dependencies are resolved by key, so this repository gets the webhook module's own
         // unit of work and driver options.
@@ -293,10 +293,10 @@ ORDER BY RetryAt ASC";
         // PostgreSQL binds the content string as text, which a JSONB column does not accept
         // implicitly, so the parameter is cast with ::jsonb. MySQL's JSON column takes the text as
         // it is. Either way, WebhookContent must hold valid JSON.
-        var jsonPrefix = _dbDriverOptions.DriverType == UnitOfWorkDriverType.PostgreSql ? "::jsonb" : "";
+        var jsonb = _dbDriverOptions.DriverType == UnitOfWorkDriverType.PostgreSql ? "::jsonb" : "";
         var query = $@"
             INSERT INTO WebhookRetry (Id, ReceiverId, WebhookContent, Delivered, RetryCount, RetryAt, CreatedAt, UpdatedAt)
-            VALUES (@Id, @ReceiverId, @WebhookContent{jsonPrefix}, @Delivered, @RetryCount, @RetryAt, @CreatedAt, @UpdatedAt)";
+            VALUES (@Id, @ReceiverId, @WebhookContent{jsonb}, @Delivered, @RetryCount, @RetryAt, @CreatedAt, @UpdatedAt)";
         // Given a sequence, Dapper runs the insert once per element and adds up the affected rows.
         // The result is true if any row was inserted and false for an empty sequence.
         return await _unitOfWork.WriteAsync(async transaction =>
@@ -313,12 +313,12 @@ ORDER BY RetryAt ASC";
     {
         // Uses the same cast as the insert, so updated content also reaches the JSONB column on
         // PostgreSQL.
-        var jsonPrefix = _dbDriverOptions.DriverType == UnitOfWorkDriverType.PostgreSql ? "::jsonb" : "";
+        var jsonb = _dbDriverOptions.DriverType == UnitOfWorkDriverType.PostgreSql ? "::jsonb" : "";
         // Every column except CreatedAt is overwritten from the entity, so the caller must pass
         // the whole current row with its changed Delivered, RetryCount and RetryAt.
         var query = $@"
             UPDATE WebhookRetry
-            SET ReceiverId = @ReceiverId, WebhookContent = @WebhookContent{jsonPrefix},
+            SET ReceiverId = @ReceiverId, WebhookContent = @WebhookContent{jsonb},
                 Delivered = @Delivered, RetryCount = @RetryCount, RetryAt = @RetryAt, UpdatedAt = @UpdatedAt
             WHERE Id = @Id";
         return await _unitOfWork.WriteAsync(async transaction =>
